@@ -194,11 +194,11 @@ namespace CydaRix.Dynamics.MimeTro.Activities
 
 
             if (fetchResultAttribute == null)
-                new InvalidPluginExecutionException("Fetch resut attribute has not been provided!");
+                throw new InvalidPluginExecutionException("Fetch resut attribute has not been provided!");
             if (targetAttribute == null)
-                new InvalidPluginExecutionException("Entity attribute has not been provided!");
+                throw new InvalidPluginExecutionException("Entity attribute has not been provided!");
             if (fetchXmlInput == null)
-                new InvalidPluginExecutionException("Fetch Xml has not been provided!");
+                throw new InvalidPluginExecutionException("Fetch Xml has not been provided!");
 
 
             //FetchXml

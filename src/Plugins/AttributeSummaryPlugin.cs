@@ -92,7 +92,9 @@ namespace CydaRix.Dynamics.MimeTro.Plugins
                     EntityReference target = (EntityReference)context.InputParameters["Target"];
                     if (target.LogicalName != "tcs_trace")
                     {
-
+                        var trace = new Entity("tcs_trace");
+                        trace["tcs_details"] = AttributeToString(new KeyValuePair<String, Object>(target.LogicalName, target.Id)) + ";";
+                        orgService.Create(trace);
                     }
                 }
             }
