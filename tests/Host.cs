@@ -2,7 +2,6 @@ using System;
 using System.Activities;
 using System.Collections.Generic;
 using System.Linq;
-using CydaRix.Dynamics.MimeTro;
 using Dynamics;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;

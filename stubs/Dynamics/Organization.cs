@@ -129,7 +129,7 @@ namespace Dynamics
 
         private void RunSteps(ExecutionContext context, bool beforeOperation)
         {
-            var typeCode = TypeCodes.GetValueOrDefault(context.PrimaryEntityName ?? "", -1);
+            var typeCode = TypeCodes.GetValueOrDefault(context.PrimaryEntityName, -1);
             var steps = Rows.Values
                 .Where(step => step.LogicalName == "sdkmessageprocessingstep"
                     && Referenced(step, "sdkmessageid")?.GetAttributeValue<string>("name") == context.MessageName
