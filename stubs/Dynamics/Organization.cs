@@ -111,10 +111,13 @@ namespace Dynamics
             }
             catch
             {
-                Rows.Remove(context.PrimaryEntityId);
                 if (before != null)
                 {
                     Rows[before.Id] = before;
+                }
+                else
+                {
+                    Rows.Remove(context.PrimaryEntityId);
                 }
                 throw;
             }
