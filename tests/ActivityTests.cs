@@ -75,6 +75,20 @@ namespace CydaRix.Dynamics.MimeTro.Tests
             Assert.Empty(All("asyncoperation"));
         }
 
+        [Fact]
+        public void LookupConfigWritesAnAliasedIdAsAReferenceToTheLinkedRow()
+        {
+            var account = admin.Create(new Entity("account"));
+            admin.Create(new Entity("contact") { ["lastname"] = "Source", ["parentcustomerid"] = new EntityReference("account", account) });
+            var contact = admin.Create(new Entity("contact"));
+            var fetch = "<fetch><entity name=\"contact\"><filter><condition attribute=\"lastname\" operator=\"eq\" value=\"Source\" /></filter>"
+                + "<link-entity name=\"account\" from=\"accountid\" to=\"parentcustomerid\" alias=\"parent\"><attribute name=\"accountid\" /></link-entity></entity></fetch>";
+            RunConfig(Config(fetch, "parent.accountid", "parentcustomerid", 799840000, null), contact);
+
+            var written = admin.Retrieve("contact", contact, new ColumnSet("parentcustomerid")).GetAttributeValue<EntityReference>("parentcustomerid");
+            Assert.Equal(("account", account), (written.LogicalName, written.Id));
+        }
+
         [Theory]
         [InlineData(null, "name", "name", "Fetch Xml has not been provided!")]
         [InlineData("<fetch />", null, "name", "Fetch resut attribute has not been provided!")]
@@ -131,13 +145,15 @@ namespace CydaRix.Dynamics.MimeTro.Tests
         {
             var account = new EntityReference("account", Guid.NewGuid());
             var context = new ExecutionContext();
-            context.PreEntityImages["PreImage"] = new Entity("contact") { ["lastname"] = "Smith", ["firstname"] = "Ann", ["parentcustomerid"] = account };
-            context.PostEntityImages["PostImage"] = new Entity("contact") { ["lastname"] = "Jones", ["firstname"] = "Ann", ["parentcustomerid"] = new EntityReference("account", account.Id) };
+            var birthdate = new DateTime(1990, 5, 1);
+            context.PreEntityImages["PreImage"] = new Entity("contact") { ["lastname"] = "Smith", ["firstname"] = "Ann", ["parentcustomerid"] = account, ["donotemail"] = true, ["birthdate"] = birthdate, ["address1_latitude"] = 47.6 };
+            context.PostEntityImages["PostImage"] = new Entity("contact") { ["lastname"] = "Jones", ["firstname"] = "Ann", ["parentcustomerid"] = new EntityReference("account", account.Id), ["donotemail"] = true, ["birthdate"] = birthdate, ["address1_latitude"] = 47.6 };
             Func<string, object> hasChanged = name => Run(new FieldChangeActivity(), context, new Dictionary<string, object> { ["attributeName"] = name })["hasChanged"];
 
             Assert.Equal(true, hasChanged("lastname"));
             Assert.Equal(false, hasChanged("firstname"));
             Assert.Equal(false, hasChanged("parentcustomerid"));
+            Assert.Equal(new object[] { false, false, false }, new[] { "donotemail", "birthdate", "address1_latitude" }.Select(hasChanged));
             Assert.Equal(false, hasChanged("telephone1"));
         }
 

@@ -92,6 +92,9 @@ namespace CydaRix.Dynamics.MimeTro.Tests
             Assert.Equal(new[] { "Contoso", "Fabrikam" }, admin.RetrieveMultiple(new FetchExpression(fetch)).Entities.Select(e => (string)e["name"]));
             Assert.Equal(new[] { "Contoso", "Fabrikam" }, admin.RetrieveMultiple(query).Entities.Select(e => (string)e["name"]));
             Assert.Equal(new[] { "Contoso" }, admin.RetrieveMultiple(plain).Entities.Select(e => (string)e["name"]));
+            var byAttribute = new QueryByAttribute("account") { ColumnSet = new ColumnSet("name") };
+            byAttribute.AddAttributeValue("name", "Litware");
+            Assert.Equal(new[] { "Litware" }, admin.RetrieveMultiple(byAttribute).Entities.Select(e => (string)e["name"]));
         }
 
         [Fact]

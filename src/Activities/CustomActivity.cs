@@ -123,11 +123,12 @@ namespace CydaRix.Dynamics.MimeTro.Activities
                     {
                         while (value is AliasedValue)
                         {
-                            value = ((AliasedValue)source[sourceAttributeName]).Value;
+                            value = ((AliasedValue)value).Value;
                         }
-                        SetAttribute(target, targetAttributeName, ((AliasedValue)source[sourceAttributeName]).Value, service);
+                        // An aliased Guid is written as a reference to the linked row it came from.
+                        SetAttribute(target, targetAttributeName, value is Guid ? new EntityReference(((AliasedValue)source[sourceAttributeName]).EntityLogicalName, (Guid)value) : value, service);
                     }
-                    if (value is EntityReference)
+                    else if (value is EntityReference)
                     {
                         
 

@@ -44,6 +44,7 @@ namespace CydaRix.Dynamics.MimeTro.Activities
                     else if (preAttr is Decimal) hasChangedValue = (Decimal)preAttr != (Decimal)postAttr;
                     else if (preAttr is Single) hasChangedValue = (Single)preAttr != (Single)postAttr;
                     else if (preAttr is Money) hasChangedValue = ((Money)preAttr).Value != ((Money)postAttr).Value;
+                    else hasChangedValue = !Equals(preAttr, postAttr);
 
                 }
                 else if (!preImage.Contains(attrName) && !postImage.Contains(attrName))

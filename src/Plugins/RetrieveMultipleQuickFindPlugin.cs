@@ -65,6 +65,10 @@ namespace CydaRix.Dynamics.MimeTro.Plugins
                     fetchQuery = (FetchExpression)context.InputParameters["Query"];
                 }
 
+                // Any other query, such as a query by attribute, is no quick find and runs unchanged.
+                if (fetchQuery == null)
+                    return;
+
                 var start = fetchQuery.Query.IndexOf("isquickfindfields=\"true\"");
 
                 if (start > 0)
