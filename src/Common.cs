@@ -20,7 +20,7 @@ namespace CydaRix.Dynamics.MimeTro
             messageTypeQuery.EntityName = "sdkmessage";
             messageTypeQuery.AddAttributeValue("name", message);
             messageTypeQuery.ColumnSet = new ColumnSet(true);
-            var messageId = orgService.RetrieveMultiple(messageTypeQuery).Entities.FirstOrDefault();
+            var sdkMessage = orgService.RetrieveMultiple(messageTypeQuery).Entities.FirstOrDefault();
 
             var retrieveEntityRequest = new RetrieveEntityRequest();
             retrieveEntityRequest.LogicalName = logicalName;
@@ -30,17 +30,17 @@ namespace CydaRix.Dynamics.MimeTro
 
             var filterQuery = new QueryByAttribute();
             filterQuery.EntityName = "sdkmessagefilter";
-            filterQuery.AddAttributeValue("sdkmessageid", messageId.Id);
+            filterQuery.AddAttributeValue("sdkmessageid", sdkMessage.Id);
             filterQuery.AddAttributeValue("primaryobjecttypecode", retrieveEntityResponse.EntityMetadata.ObjectTypeCode);
             filterQuery.ColumnSet = new ColumnSet(true);
-            var filterId = orgService.RetrieveMultiple(filterQuery).Entities.FirstOrDefault();
+            var messageFilter = orgService.RetrieveMultiple(filterQuery).Entities.FirstOrDefault();
 
             var pluginStepQuery = new QueryByAttribute();
             pluginStepQuery.EntityName = "sdkmessageprocessingstep";
             pluginStepQuery.AddAttributeValue("stage", stage);
             pluginStepQuery.AddAttributeValue("plugintypeid", pluginType.Id);
-            pluginStepQuery.AddAttributeValue("sdkmessageid", messageId.Id);
-            pluginStepQuery.AddAttributeValue("sdkmessagefilterid", filterId.Id);
+            pluginStepQuery.AddAttributeValue("sdkmessageid", sdkMessage.Id);
+            pluginStepQuery.AddAttributeValue("sdkmessagefilterid", messageFilter.Id);
             pluginStepQuery.ColumnSet = new ColumnSet(true);
             var pluginStep = orgService.RetrieveMultiple(pluginStepQuery).Entities.FirstOrDefault();
 
@@ -48,8 +48,8 @@ namespace CydaRix.Dynamics.MimeTro
             {
                 pluginStep = new Entity("sdkmessageprocessingstep");
                 pluginStep["name"] = pluginName + ": " + message + " of " + logicalName;
-                pluginStep["sdkmessagefilterid"] = filterId.ToEntityReference();
-                pluginStep["sdkmessageid"] = messageId.ToEntityReference();
+                pluginStep["sdkmessagefilterid"] = messageFilter.ToEntityReference();
+                pluginStep["sdkmessageid"] = sdkMessage.ToEntityReference();
                 pluginStep["stage"] = new OptionSetValue(stage);
                 pluginStep["rank"] = 1;
                 pluginStep["mode"] = new OptionSetValue(0);
