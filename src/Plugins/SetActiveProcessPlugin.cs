@@ -18,7 +18,7 @@ namespace CydaRix.Dynamics.MimeTro.Plugins
             var teamCondition = new ConditionExpression("teamid", ConditionOperator.Equal, teamId);
             teamMemberShipEntity.LinkCriteria.AddCondition(teamCondition);
             usersquery.LinkEntities.Add(teamMemberShipEntity);
-            return service.RetrieveMultiple(usersquery).Entities.ToList<Entity>();
+            return service.RetrieveMultiple(usersquery).Entities.ToList();
         }
 
         public void Execute(IServiceProvider serviceProvider)
@@ -32,7 +32,7 @@ namespace CydaRix.Dynamics.MimeTro.Plugins
                 IOrganizationServiceFactory factory = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
                 IOrganizationService orgService = factory.CreateOrganizationService(context.UserId);
 
-                List<Entity> team = null; ;
+                List<Entity> team = null;
                 if (target.Contains("tcs_teamid"))
                 {
                     team = GetTeamMembers(Guid.Parse((String)target["tcs_teamid"]), orgService);
