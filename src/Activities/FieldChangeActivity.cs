@@ -10,7 +10,8 @@ using Microsoft.Xrm.Sdk.Workflow;
 namespace CydaRix.Dynamics.MimeTro.Activities
 {
     /// <summary>
-    /// Activity checks
+    /// Workflow step that reports whether an attribute differs between the record's pre and post
+    /// images.
     /// </summary>
     public class FieldChangeActivity : CodeActivity
     {
