@@ -31,7 +31,7 @@ namespace CydaRix.Dynamics.MimeTro.Activities
         protected string ReplaceAttribute(KeyValuePair<string, Object> attribute, string fetchXml)
         {
             string value = "";
-            if (attribute.Value is System.String)
+            if (attribute.Value is string)
             {
                 value = (string)attribute.Value;
             }
